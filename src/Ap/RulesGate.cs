@@ -103,10 +103,10 @@ namespace SbgArchipelago.Ap
         /// </summary>
         internal static void WidenPlayerSpeedLimit(MatchSetupRules rules)
         {
-            // Only the Off player speed mode widens the slider. Locked pins speed at the fixed
+            // Only the Item player speed mode widens the slider. Locked pins speed at the fixed
             // percent, and Free leaves the limits alone.
             if (rules.playerSpeed == null || !UnlockGate.IsActive
-                || Plugin.Client.Settings.PlayerSpeedMode != RuleMode.Off)
+                || Plugin.Client.Settings.PlayerSpeedMode != RuleMode.Item)
             {
                 return;
             }
@@ -151,7 +151,7 @@ namespace SbgArchipelago.Ap
             {
                 return;
             }
-            // Locked wind is forced to one fixed option. Off clamps the current option through
+            // Locked wind is forced to one fixed option. Item clamps the current option through
             // RuleLimits.ClampWind with the unlocked wind step count. A write happens only when
             // the value differs.
             int bounded = settings.WindMode == RuleMode.Locked
@@ -193,14 +193,14 @@ namespace SbgArchipelago.Ap
             {
                 return;
             }
-            // Locked uses a fixed 100 percent, and Off uses the cap earned so far. For example,
+            // Locked uses a fixed 100 percent, and Item uses the cap earned so far. For example,
             // with a cap of 120 the bound is 1.2, so a value of 1.5 is reset to 1.2 while 0.8 is
             // kept.
             int boundedPercent = settings.PlayerSpeedMode == RuleMode.Locked
                 ? LOCKED_PLAYER_SPEED_PERCENT
                 : UnlockGate.PlayerSpeedCapPercent;
             float bounded = boundedPercent / PERCENT_PER_UNIT;
-            // The Epsilon tolerance means Off mode lowers only values above the bound. Locked mode
+            // The Epsilon tolerance means Item mode lowers only values above the bound. Locked mode
             // always writes the bound, even when the value already equals it.
             if (rules.playerSpeed.value > bounded + Mathf.Epsilon
                 || settings.PlayerSpeedMode == RuleMode.Locked)
@@ -267,8 +267,8 @@ namespace SbgArchipelago.Ap
         // Only these four rules trigger a reapply, and only while the gate is active.
         private static void Postfix(MatchSetupRules __instance, MatchSetupRules.Rule rule)
         {
-            if ((rule == MatchSetupRules.Rule.WindPower || rule == MatchSetupRules.Rule.MaxSwingPower
-                    || rule == MatchSetupRules.Rule.OverchargeSideSpin || rule == MatchSetupRules.Rule.PlayerSpeed)
+            if ((rule == MatchSetupRules.Rule.Wind || rule == MatchSetupRules.Rule.Power
+                    || rule == MatchSetupRules.Rule.Sidespin || rule == MatchSetupRules.Rule.Speed)
                 && UnlockGate.IsActive)
             {
                 RulesGate.Apply(__instance);

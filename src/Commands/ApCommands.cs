@@ -93,7 +93,7 @@ namespace SbgArchipelago.Commands
                 + $"{1f + GameManager.GolfSettings.MaxSwingOvercharge:0.###}x of a full bar "
                 + $"(MaxSwingOvercharge = {GameManager.GolfSettings.MaxSwingOvercharge:0.###}). "
                 + $"Swing Power rule as read by gameplay: "
-                + $"{MatchSetupRules.GetValue(MatchSetupRules.Rule.PowerMax):0.###}.");
+                + $"{MatchSetupRules.GetValue(MatchSetupRules.Rule.Power):0.###}.");
         }
 
         [CCommand("apTest",

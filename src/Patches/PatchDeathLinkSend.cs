@@ -23,7 +23,7 @@ internal static class PatchDeathLinkSend
         if (reason == EliminationReason.CourseSecurity)
             return;
 
-        DeathLinkHandler.OnLocalPlayerEliminated(DescribeReason(reason));
+        DeathLinkHandler.OnPlayerEliminated(Plugin.Client.OwnSlotName, DescribeReason(reason));
     }
 
     /// <summary>

@@ -44,8 +44,8 @@ internal static class PatchHoleScored
         ulong me = playerAsGolfer.PlayerInfo.PlayerId.Guid;
         // Strokes come from the player's match total, and par comes from the current hole.
         var result = new HoleResult(
-            isDriving: DrivingRangeManager.HasInstance,
-            globalHoleIndex: CourseManager.CurrentHoleGlobalIndex,
+            isDrivingRange: DrivingRangeManager.HasInstance,
+            holeGlobalIndex: CourseManager.CurrentHoleGlobalIndex,
             strokes: state.matchStrokes,
             par: CourseManager.GetCurrentHolePar(),
             isSpeedrun: HoleStyleFlags.IsSpeedrun(me),
