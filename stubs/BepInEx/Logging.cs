@@ -16,8 +16,6 @@ namespace BepInEx.Logging
 
         public void LogError(object data) => Write("Error", data);
 
-        public void LogDebug(object data) => Write("Debug", data);
-
         void Write(string level, object data) => EngineLoop.Output?.Invoke($"[{level}:{SourceName}] {data}");
     }
 }

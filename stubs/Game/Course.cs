@@ -170,8 +170,6 @@ public class CourseManager : SingletonNetworkBehaviour<CourseManager>
 
     public static IReadOnlyList<PlayerState> PlayerStates => HasInstance ? Instance.playerStates : new List<PlayerState>();
 
-    public static CourseData CurrentCourse => HasInstance ? Instance.course : null;
-
     public static HoleData CurrentHole => HasInstance ? Instance.hole : null;
 
     public static int GetCurrentHolePar() => CurrentHole != null ? CurrentHole.Par : 0;

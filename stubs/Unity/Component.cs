@@ -66,11 +66,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public void StopCoroutine(Coroutine coroutine)
-        {
-            if (coroutine != null && coroutine.Owner == this) coroutine.Done = true;
-        }
-
         internal void StopAllCoroutines()
         {
             foreach (Coroutine coroutine in EngineLoop.Coroutines)
