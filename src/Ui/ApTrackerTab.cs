@@ -150,10 +150,11 @@ namespace SbgArchipelago.Ui
         internal static AchievementMenu FindMenu()
         {
             // FindObjectsOfTypeAll also returns assets such as prefabs that belong to no scene;
-            // the IsValid test keeps only scene instances. The match may be inactive, which is why
-            // IsTrackerOpen also checks activeInHierarchy.
-            return Resources.FindObjectsOfTypeAll<AchievementMenu>().FirstOrDefault(
-                menu => menu.gameObject.scene.IsValid());
+            // the IsValid test keeps only scene instances. An active one is preferred; else the
+            // match may be inactive, which is why IsTrackerOpen also checks activeInHierarchy.
+            AchievementMenu[] menus = Resources.FindObjectsOfTypeAll<AchievementMenu>()
+                .Where(menu => menu.gameObject.scene.IsValid()).ToArray();
+            return menus.FirstOrDefault(menu => menu.gameObject.activeInHierarchy) ?? menus.FirstOrDefault();
         }
 
         // --- toggling ---
