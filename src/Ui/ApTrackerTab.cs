@@ -152,9 +152,9 @@ namespace SbgArchipelago.Ui
             // FindObjectsOfTypeAll also returns assets such as prefabs that belong to no scene;
             // the IsValid test keeps only scene instances. An active one is preferred; else the
             // match may be inactive, which is why IsTrackerOpen also checks activeInHierarchy.
-            AchievementMenu[] menus = Resources.FindObjectsOfTypeAll<AchievementMenu>()
-                .Where(menu => menu.gameObject.scene.IsValid()).ToArray();
-            return menus.FirstOrDefault(menu => menu.gameObject.activeInHierarchy) ?? menus.FirstOrDefault();
+            return Resources.FindObjectsOfTypeAll<AchievementMenu>()
+                .OrderByDescending(menu => menu.gameObject.activeInHierarchy).FirstOrDefault(
+                menu => menu.gameObject.scene.IsValid());
         }
 
         // --- toggling ---
