@@ -37,9 +37,9 @@ namespace SbgArchipelago.Ap {
             var types = AllItemTypes();
             var allowed = types.Select(IsAllowed).ToList();
             // The pool's own weights; the mobility spawner gets no shared ordinary weights.
-            var ordering = types.Select(pool.GetSpawnChanceWeight).ToList();
-            var poolsWeights = IsMobilitySpawner(spawner) ? null : OrdinaryPoolsWeights(spawner, types);
-            var effective = ItemBoxOdds.EffectiveWeights(ordering, allowed, poolsWeights);
+            var poolWeights = types.Select(pool.GetSpawnChanceWeight).ToList();
+            var ordinaryWeights = IsMobilitySpawner(spawner) ? null : OrdinaryPoolsWeights(spawner, types);
+            var effective = ItemBoxOdds.EffectiveWeights(poolWeights, allowed, ordinaryWeights);
 
             // Every entry is offered because the allowed flags already went into the effective
             // weights. NONE comes back when nothing can be picked.

@@ -99,13 +99,13 @@ namespace SbgArchipelago.Ap {
             var types = Enumerable.Range(0, GameManager.AllItems.Count).Select(index => GameManager.AllItems.GetItemAtIndex(index).Type).ToList();
             var allowed = types.Select(ItemBoxGate.IsAllowed).ToList();
             // Each type's weight summed over the ordinary pools 0 to 4.
-            var ordering = types.Select(type => OrdinaryPools.Sum(pool => rules.GetWeight(pool, type))).ToList();
+            var ordinaryWeights = types.Select(type => OrdinaryPools.Sum(pool => rules.GetWeight(pool, type))).ToList();
             var result = new Dictionary<int, IReadOnlyList<float>>();
             foreach (var pool in PoolIndices) {
-                var ordering1 = types.Select(type => rules.GetWeight(pool, type)).ToList();
+                var poolWeights = types.Select(type => rules.GetWeight(pool, type)).ToList();
                 // The mobility pool gets no shared weights, the same as PickAllowed does for the
                 // mobility spawner.
-                result[pool] = ItemBoxOdds.EffectiveWeights(ordering1, allowed, pool == MOBILITY_POOL ? null : ordering);
+                result[pool] = ItemBoxOdds.EffectiveWeights(poolWeights, allowed, pool == MOBILITY_POOL ? null : ordinaryWeights);
             }
 
             return result;
@@ -134,8 +134,8 @@ namespace SbgArchipelago.Ap {
             if (PlayState.IsHoleUnderWay && PlayState.IsOnlyPlayerInMatch && Plugin.Client.Settings.SoloItemPool > 1) {
                 // Clamped to 1 through 4, the five-entry list less two. For example, 7 becomes 4.
                 // It is used as an index into the pool names.
-                var boxedPool = Mathf.Clamp(Plugin.Client.Settings.SoloItemPool, 1, PoolIndices.Length - 2);
-                text += $"<color={LOCKED_COLOR}>Playing alone: boxes use the {menu.itemPoolLocStrings[boxedPool]} odds</color>\n";
+                var soloPool = Mathf.Clamp(Plugin.Client.Settings.SoloItemPool, 1, PoolIndices.Length - 2);
+                text += $"<color={LOCKED_COLOR}>Playing alone: boxes use the {menu.itemPoolLocStrings[soloPool]} odds</color>\n";
             }
 
             menu.itemProbabilityTooltip.RegisterTooltip(tile.GetComponent<RectTransform>(), text, null);
