@@ -49,10 +49,10 @@ internal static class DeathLinkHandler
         if (!Policy.TryAcceptReceived(UnityEngine.Time.unscaledTime)) return;
 
         // When the cause is empty, the text falls back to "{source} died".
-        string cause0 = string.IsNullOrEmpty(cause) ? $"{source} died" : cause;
-        Plugin.Log.LogInfo($"[SBG-AP] DeathLink from {source}: {cause0}. Ending the match.");
+        string shownCause = string.IsNullOrEmpty(cause) ? $"{source} died" : cause;
+        Plugin.Log.LogInfo($"[SBG-AP] DeathLink from {source}: {shownCause}. Ending the match.");
 
-        ApOverlay.Show($"DeathLink! {cause0}. Back to the driving range.", FeedTone.Trap, 6f);
+        ApOverlay.Show($"DeathLink! {shownCause}. Back to the driving range.", FeedTone.Trap, 6f);
         EndMatch();
     }
 
