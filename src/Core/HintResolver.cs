@@ -131,8 +131,8 @@ namespace SbgArchipelago.Core
 
             // Box-lock introducers are tried before box items because "box lock cove" would
             // otherwise be read through the "box " prefix as a box item query.
-            var introducer = ResolveBoxLock(text, context);
-            if (introducer.IsResolved || introducer.IsAmbiguous) return introducer;
+            var boxLock = ResolveBoxLock(text, context);
+            if (boxLock.IsResolved || boxLock.IsAmbiguous) return boxLock;
 
             var box = ResolveBoxItem(text);
             // Box matching that finds nothing falls through to hole and course names.
