@@ -23,14 +23,14 @@ namespace SbgArchipelago.Core
             // Version.TryParse needs at least a major and a minor part, so "0" alone is refused as
             // unreadable while "0.11" and "0.11.7" pass.
             if (string.IsNullOrWhiteSpace(worldVersion)
-                || !Version.TryParse(worldVersion, out Version seed))
+                || !Version.TryParse(worldVersion, out Version version))
             {
                 return $"The seed reports apworld version '{worldVersion ?? "none"}', which "
                     + $"this mod cannot read. This mod supports apworld {supported}; install "
                     + "the matching apworld and regenerate.";
             }
             // Example: "0.11.3" is accepted, while "0.12.0" and "1.11.0" get the mismatch message.
-            if (seed.Major == SUPPORTED_MAJOR && seed.Minor == SUPPORTED_MINOR)
+            if (version.Major == SUPPORTED_MAJOR && version.Minor == SUPPORTED_MINOR)
             {
                 return null;
             }
