@@ -239,7 +239,7 @@ namespace SbgArchipelago.Ui
                 foreach (Transform node in parent.GetComponentsInChildren<Transform>(true))
                 {
                     string components = string.Join(", ",
-                        node.GetComponents<Component>().Where(c => c != null).Select(c => c.GetType().Name));
+                        node.GetComponents<Component>().Where(component => component != null).Select(component => component.GetType().Name));
                     Plugin.Log.LogInfo($"[SBG-AP]   {node.name}: {components}");
                 }
             }
@@ -329,11 +329,11 @@ namespace SbgArchipelago.Ui
             if (titleTab != null)
             {
                 // Same height, width and place as the menu's own tab.
-                Vector3[] c = new Vector3[4];
-                ((RectTransform)titleTab.transform).GetWorldCorners(c);
-                bottomLeft = c[0];
-                height = c[2].y - c[0].y;
-                rowWidth = c[2].x - c[0].x;
+                Vector3[] tabCorners = new Vector3[4];
+                ((RectTransform)titleTab.transform).GetWorldCorners(tabCorners);
+                bottomLeft = tabCorners[0];
+                height = tabCorners[2].y - tabCorners[0].y;
+                rowWidth = tabCorners[2].x - tabCorners[0].x;
                 // Tabs become siblings of the menu's own tab, so they share its canvas and draw
                 // order.
                 row = titleTab.transform.parent;
@@ -534,8 +534,8 @@ namespace SbgArchipelago.Ui
         // The right rows for the current world, or a connect prompt offline.
         static System.Collections.Generic.IReadOnlyList<TrackerRow> CollectRows(TrackerView page)
         {
-            ApClient ap = Plugin.Client;
-            SlotSettings settings = ap.Settings;
+            ApClient client = Plugin.Client;
+            SlotSettings settings = client.Settings;
             // No settings means no slot connection yet, so a single info row is returned instead
             // of tracker rows.
             if (settings == null)
@@ -545,10 +545,10 @@ namespace SbgArchipelago.Ui
                 };
 
             // The hole unlock check is passed as a delegate, so TrackerModel asks MatchSetupGate
-            // per location.
-            return TrackerModel.Build(page, settings, ap.Unlocks, ap.IsLocationChecked,
-                loc => MatchSetupGate.IsHoleUnlocked(loc),
-                ap.ReadGoals(), ap.Hints);
+            // per hole.
+            return TrackerModel.Build(page, settings, client.Unlocks, client.IsLocationChecked,
+                hole => MatchSetupGate.IsHoleUnlocked(hole),
+                client.ReadGoals(), client.Hints);
         }
 
         // One row: progress rows use the stock entry layout; the others show only a title
