@@ -264,7 +264,7 @@ internal sealed class ApClient
     {
         // The field is cleared first, so send paths that copy it see null and stop; the socket is
         // closed afterwards through the copied reference.
-        var s = session;
+        var activeSession = session;
         session = null;
         deathLinkService = null;
         // Save, Settings and Unlocks are kept, so the last seed's progress stays readable offline.
@@ -276,7 +276,7 @@ internal sealed class ApClient
 
         // The task returned by DisconnectAsync is not awaited; only an exception thrown
         // synchronously is caught here.
-        try { s?.Socket.DisconnectAsync(); }
+        try { activeSession?.Socket.DisconnectAsync(); }
         catch (System.Exception e) { Plugin.Log.LogWarning($"[SBG-AP] Error while disconnecting: {e.Message}"); }
     }
 

@@ -104,9 +104,9 @@ namespace SbgArchipelago.Commands
             // An empty first argument ends the test just as "off" does.
             if (argument == "off" || argument.Length == 0)
             {
-                bool was = UnlockGate.TestProfile != null;
+                bool hadProfile = UnlockGate.TestProfile != null;
                 UnlockGate.TestProfile = null;
-                Debug.Log(was
+                Debug.Log(hadProfile
                     ? "[SBG-AP] Test profile off. Your seed's unlocks apply again."
                     : "[SBG-AP] No test profile is set. Use: apTest <angles|free> [powerCap], for example apTest 0,60 20.");
                 return;

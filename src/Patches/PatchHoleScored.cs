@@ -41,15 +41,15 @@ internal static class PatchHoleScored
 
         // Each player's awards, keyed by their player guid. Keying the chip-in by who it was FOR is what
         // keeps a rival's holeout (the matchmessage still arrives here) from answering for us.
-        ulong me = playerAsGolfer.PlayerInfo.PlayerId.Guid;
+        ulong playerGuid = playerAsGolfer.PlayerInfo.PlayerId.Guid;
         // Strokes come from the player's match total, and par comes from the current hole.
         var result = new HoleResult(
             isDrivingRange: DrivingRangeManager.HasInstance,
             holeGlobalIndex: CourseManager.CurrentHoleGlobalIndex,
             strokes: state.matchStrokes,
             par: CourseManager.GetCurrentHolePar(),
-            isSpeedrun: HoleStyleFlags.IsSpeedrun(me),
-            isChipIn: HoleStyleFlags.IsChipIn(me));
+            isSpeedrun: HoleStyleFlags.IsSpeedrun(playerGuid),
+            isChipIn: HoleStyleFlags.IsChipIn(playerGuid));
 
         HoleCompletion.Handle(Plugin.Client, result);
     }
