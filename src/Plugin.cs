@@ -60,7 +60,7 @@ namespace SbgArchipelago
             Client = new ApClient(new ApSaveStore(savesFolder));
             Client.RestoreLastSession();
 
-            Server = Config.Bind(SECTION_CONNECTION, SERVER_SENDER_NAME, DEFAULT_SERVER,
+            Server = Config.Bind(SECTION_CONNECTION, "Server", DEFAULT_SERVER,
                 "Archipelago server address and port, for example localhost:38281 or archipelago.gg:38281.");
             SlotName = Config.Bind(SECTION_CONNECTION, "SlotName", "",
                 "Your player name exactly as written in your YAML.");
