@@ -21,6 +21,8 @@ namespace SbgArchipelago.Patches
     {
         // Wind step 1 is "Off": wind does not apply before its item unlocks the rule.
         private const float LOW_WIND = 1f;
+        // A locked player speed holds the game's own speed, 100 percent.
+        private const float LOCKED_PLAYER_SPEED = 1f;
 
         /// <summary>
         /// Harmony fills __result with the value GetValue computed, and writing to it replaces the
@@ -103,7 +105,7 @@ namespace SbgArchipelago.Patches
                     // have unlocked.
                     return RuleLimits.ClampSpeed(lobbyValue, UnlockGate.PlayerSpeedCapPercent);
                 case RuleMode.Locked:
-                    return LOW_WIND;
+                    return LOCKED_PLAYER_SPEED;
                 default:
                     return lobbyValue;
             }
