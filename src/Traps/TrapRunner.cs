@@ -27,7 +27,7 @@ namespace SbgArchipelago.Traps
         /// <summary>
         /// This length is used for both trap and buff announcements.
         /// </summary>
-        private const float BUFF_SECONDS = 6f;
+        private const float ANNOUNCEMENT_SECONDS = 6f;
 
         internal static void Tick()
         {
@@ -47,7 +47,7 @@ namespace SbgArchipelago.Traps
             {
                 bool beneficial = TrapKinds.IsBuff(trap.Kind);
                 ApOverlay.Show($"{TrapKinds.DisplayName(trap.Kind)}{(beneficial ? " buff" : " trap")}! Sent by {trap.Sender}.",
-                    beneficial ? FeedTone.Buff : FeedTone.Trap, BUFF_SECONDS);
+                    beneficial ? FeedTone.Buff : FeedTone.Trap, ANNOUNCEMENT_SECONDS);
                 Plugin.Log.LogInfo($"[SBG-AP] Trap fired: {TrapKinds.DisplayName(trap.Kind)} from {trap.Sender}.");
                 return;
             }
