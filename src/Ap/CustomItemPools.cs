@@ -56,7 +56,7 @@ internal static class CustomItemPools
         List<ItemType> types = ItemBoxGate.AllItemTypes();
 
         return SoloPoolWeights.Compute(
-            spawner.ItemPools.Select(data => (IReadOnlyList<float>)Enumerable.ToList(types.Select(data.pool.GetSpawnChanceWeight))).ToList(),
+            spawner.ItemPools.Select(data => types.Select(data.pool.GetSpawnChanceWeight).ToList()).ToList(),
             types.Select(type => type.ToString()).ToList(),
             Plugin.Client.Settings.SoloItemWeights);
     }

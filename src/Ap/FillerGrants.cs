@@ -23,7 +23,7 @@ internal static class FillerGrants
     {
         ItemType? type = System.Enum.TryParse(ItemNames.ConsumableType(itemName), out ItemType parsed)
             ? parsed
-            : (ItemType?)null;
+            : null;
 
         Pending.Enqueue(type);
         // Re-arm the next retry's time so a freshly queued grant is checked right away.

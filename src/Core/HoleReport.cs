@@ -62,7 +62,7 @@ namespace SbgArchipelago.Core
         {
             return isEarned && isEnabledInSeed
                 ? locationOffset + holeGlobalIndex
-                : null as long?;
+                : null;
         }
     }
 }

@@ -17,7 +17,7 @@ namespace SbgArchipelago.Ui
             for (int index = 0; index < TabLabels.Length; index++)
             {
                 // Tab 0 is the stock list; tab i shows Pages[i - 1]. The copy keeps its own index.
-                TrackerView? page = index == 0 ? (TrackerView?)null : Pages[index - 1];
+                TrackerView? page = index == 0 ? null : Pages[index - 1];
                 state.Tabs.Add(CloneTab(template.tabButtons[0], menu.transform, TAB_OBJECT_NAME + index,
                     TabLabels[index], () => Show(menu, page)));
             }

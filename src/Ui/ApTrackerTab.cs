@@ -166,7 +166,7 @@ namespace SbgArchipelago.Ui
             if (menu == null || !States.TryGetValue(menu, out state)) return;
 
             // True reopens LastPage; false passes null, which means the stock list.
-            Show(menu, showTracker ? (TrackerView?)state.LastPage : null);
+            Show(menu, showTracker ? state.LastPage : null);
         }
 
         // Shows a tracker page, or (null) removes our rows and shows the stock list again.
