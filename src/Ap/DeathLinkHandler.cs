@@ -52,7 +52,7 @@ internal static class DeathLinkHandler
         string shownCause = string.IsNullOrEmpty(cause) ? $"{source} died" : cause;
         Plugin.Log.LogInfo($"[SBG-AP] DeathLink from {source}: {shownCause}. Ending the match.");
 
-        ApOverlay.Show($"DeathLink! {shownCause}. Back to the driving range.", FeedTone.Trap, 6f);
+        ApOverlay.Show($"DeathLink! {shownCause}. Back to the driving range.", FeedTone.Trap);
         EndMatch();
     }
 

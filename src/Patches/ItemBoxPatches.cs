@@ -180,7 +180,7 @@ internal static class PatchMenuStartOrCancelMatch
             return true;
 
         Plugin.Log.LogInfo($"[SBG-AP] Match start refused: {reason}");
-        ApOverlay.Show(reason, FeedTone.Info, 6f);
+        ApOverlay.Show(reason, FeedTone.Info);
         // Returning false skips StartOrCancelMatch entirely, for a cancel press as well as a
         // start.
         return false;

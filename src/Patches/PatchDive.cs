@@ -24,7 +24,7 @@ internal static class PatchDive
 
         ApOverlay.ShowOnce("dive-locked",
             "Diving is locked: find the Dive item (or wait out the Walking Only trap).",
-            FeedTone.Info, 6f);
+            FeedTone.Info);
         // The original is skipped, so __result is set to false to report that the dive was not
         // taken.
         __result = false;

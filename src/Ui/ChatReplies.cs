@@ -23,7 +23,7 @@ namespace SbgArchipelago.Ui
                 TextChatUi.ShowMessage($"<color={TAG_COLOR}>[AP]</color> {GameManager.RichTextNoParse(text)}");
 
             if (isHint)
-                ApOverlay.Show(text, FeedTone.Hint, 6f);
+                ApOverlay.Show(text, FeedTone.Hint);
         }
     }
 }
