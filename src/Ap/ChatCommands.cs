@@ -82,8 +82,7 @@ internal static class ChatCommands
             return null;
         }
 
-        ChatReplies.Show("Hint what? Try: !hint power, !hint angle 45, !hint free aim, !hint dive, !hint jump, !hint hole cove, !hint coast 3, or !hint box airhorn.",
-            false);
+        ChatReplies.Show(ChatCommand.HINT_USAGE, false);
         return null;
     }
 

@@ -198,8 +198,7 @@ namespace SbgArchipelago.Commands
             var request = string.Join(" ", words);
             if (request.Length == 0)
             {
-                Debug.Log("[SBG-AP] Hint what? Try: !hint power, !hint angle 45, !hint free aim, "
-                          + "!hint dive, !hint jump, !hint hole cove, !hint coast 3, or !hint box airhorn.");
+                Debug.Log("[SBG-AP] " + ChatCommand.HINT_USAGE);
                 return;
             }
             // Reuses the chat "!hint" handler. A false return is reported to the user as no seed
