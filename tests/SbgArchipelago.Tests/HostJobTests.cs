@@ -1,4 +1,4 @@
-// Each job of JOBS.md as the host runs it: the mod's Plugin loaded once on a GameObject (ModCollection),
+// Each job of the mod as the host runs it: the mod's Plugin loaded once on a GameObject (ModCollection),
 // the game stand-in's level loaded around it, frames ticked, and every action typed through the game's
 // developer console. Where a job needs the server, the server stand-in runs in-process with a copy of
 // room.json under a seed of its own, and the loaded client connects to it with apConnect.
