@@ -331,16 +331,16 @@ internal sealed class ApClient
             after = ReadGoalsLocked(settings);
         }
 
-        var newlyMet = new List<GoalProgress>();
+        var moved = new List<GoalProgress>();
         // Both lists follow settings.Goals in the same order, so index i names the same goal in
         // each. A goal is listed whenever its hole count or under-par total moved, met or not: for
         // example, HolesDone going from 3 to 4 of 18 is listed.
         for (var i = 0; i < after.Count; i++)
         {
-            if (after[i].HolesDone != before[i].HolesDone || after[i].UnderParTotal != before[i].UnderParTotal) newlyMet.Add(after[i]);
+            if (after[i].HolesDone != before[i].HolesDone || after[i].UnderParTotal != before[i].UnderParTotal) moved.Add(after[i]);
         }
 
-        var report = new GoalReport(after, newlyMet);
+        var report = new GoalReport(after, moved);
         // Publishing and the goal send happen outside the lock, and both return at once unless the
         // client is connected.
         PublishGoalProgress(settings, after);
@@ -401,11 +401,11 @@ internal sealed class ApClient
                 // total is null, the number shown falls back to the total over every hole known so
                 // far, and then to 0.
                 var total = GoalRule.BestHolesTotal(save!.HoleBestUnderPar.Values, required);
-                var holesKnown = total ?? GoalRule.BestHolesTotal(save.HoleBestUnderPar.Values,
+                var shownTotal = total ?? GoalRule.BestHolesTotal(save.HoleBestUnderPar.Values,
                                                                    save.HoleBestUnderPar.Count);
                 return new GoalProgress(goal, save.HoleBestUnderPar.Count, required,
                     total is not null && total.Value >= settings.GoalUnderPar,
-                    holesKnown ?? 0);
+                    shownTotal ?? 0);
 
             // A hole counts only when every location the seed expects on it is in
             // reportedLocations, which includes checks still waiting to send.
@@ -836,12 +836,12 @@ internal sealed class ApClient
         }
 
         // Any other message type is ignored.
-        if (message is not Archipelago.MultiClient.Net.MessageLog.Messages.ItemSendLogMessage item) return;
+        if (message is not Archipelago.MultiClient.Net.MessageLog.Messages.ItemSendLogMessage itemSend) return;
 
         // Only sends from this slot are reported; the last argument tells the UI whether the item
         // stayed with this player.
-        if (item.IsSenderTheActivePlayer)
-            CheckSent?.Invoke(item.Item.LocationName, item.Item.ItemName, item.Receiver.Name, item.IsReceiverTheActivePlayer);
+        if (itemSend.IsSenderTheActivePlayer)
+            CheckSent?.Invoke(itemSend.Item.LocationName, itemSend.Item.ItemName, itemSend.Receiver.Name, itemSend.IsReceiverTheActivePlayer);
     }
 
     /// <summary>Sends whatever the player typed in the chat panel. False when not connected.
@@ -925,7 +925,7 @@ internal sealed class ApClient
     {
         // Items to announce are collected under the lock and announced after it is released, so
         // event handlers never run while itemLock is held.
-        var apply = new List<(string Name, ItemKind Kind, string From)>();
+        var toAnnounce = new List<(string Name, ItemKind Kind, string From)>();
         var any = false;
 
         lock (itemLock)
@@ -958,14 +958,14 @@ internal sealed class ApClient
                     // While the backlog is being skipped, the count still moves forward, so these
                     // items are never announced on a later login.
                     if (!skipBacklogEffects)
-                        apply.Add((item.ItemName, kind, item.Player.ToString()));
+                        toAnnounce.Add((item.ItemName, kind, item.Player.ToString()));
                 }
             }
 
             // The save is written when something new arrived or after joining a game in progress,
             // so it holds the full item list and count; a plain replay of known items writes
             // nothing.
-            if (apply.Count > 0 || skipBacklogEffects)
+            if (toAnnounce.Count > 0 || skipBacklogEffects)
             {
                 save!.ReceivedItems = receivedItemNames.ToList();
                 // checkLock is taken inside itemLock here, and no path takes the two the other way
@@ -974,14 +974,14 @@ internal sealed class ApClient
             }
         }
 
-        foreach (var (name, kind, from) in apply)
+        foreach (var (name, kind, from) in toAnnounce)
         {
             Plugin.Log.LogInfo($"[SBG-AP] New item: {name} ({kind}) from {from}");
             NewItemReceived?.Invoke(name, kind, from);
         }
         // The batch event fires once with all the new items, after the per-item events.
-        if (apply.Count > 0)
-            NewItemsReceived?.Invoke(apply.Select(item => new ReceivedItem(item.Name, item.Kind, item.From)).ToList());
+        if (toAnnounce.Count > 0)
+            NewItemsReceived?.Invoke(toAnnounce.Select(item => new ReceivedItem(item.Name, item.Kind, item.From)).ToList());
 
         // Raised for any dequeued item, even one already known, because the unlock state was
         // rebuilt.
