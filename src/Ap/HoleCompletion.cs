@@ -54,12 +54,12 @@ internal static class HoleCompletion
 
         // The seed's own par for the hole, or 0 when it has none.
         bool isRecorded = hole >= 0 && hole < settings.HolePars.Count;
-        int rolledPar = isRecorded ? settings.HolePars[hole] : 0;
+        int seedPar = isRecorded ? settings.HolePars[hole] : 0;
 
         // The score locations are copied into a new list so the style checks can be appended.
         List<long> locations = new List<long>(HoleReport.LocationsFor(
             hole, strokes, par, settings.ScoreNeeded,
-            (int)settings.BonusChecks, rolledPar,
+            (int)settings.BonusChecks, seedPar,
             settings.HoleLocationIdOffset, settings.BonusTierIdOffsets));
 
         AddIfEarned(locations, HoleReport.StyleLocation(hole, result.IsSpeedrun, settings.SpeedrunChecks, settings.SpeedrunLocationIdOffset));

@@ -82,8 +82,8 @@ namespace SbgArchipelago.Core
         internal string Describe()
         {
             // Example output: "angles 0,15,45, power cap 80%".
-            string what = HasFreeAim ? "free aim" : "angles " + string.Join(",", Angles);
-            return string.Format("{0}, power cap {1}%", what, PowerCapPercent);
+            string aimText = HasFreeAim ? "free aim" : "angles " + string.Join(",", Angles);
+            return string.Format("{0}, power cap {1}%", aimText, PowerCapPercent);
         }
     }
 }

@@ -222,14 +222,14 @@ internal static class PatchStartChargingSwing
 
         // The same angle is passed as both request and current, so no direction of travel is
         // implied.
-        float effective = __instance.SwingPitch;
-        float allowed = UnlockGate.AllowedPitch(effective, effective);
+        float currentPitch = __instance.SwingPitch;
+        float allowed = UnlockGate.AllowedPitch(currentPitch, currentPitch);
         // If the allowed angle is within tolerance of the current one, nothing is changed or
         // logged.
-        if (System.Math.Abs(allowed - effective) <= CHANGE_TOLERANCE)
+        if (System.Math.Abs(allowed - currentPitch) <= CHANGE_TOLERANCE)
             return;
 
-        Plugin.Log.LogInfo($"[SBG-AP] Aim angle {effective:0.#} is locked; using {allowed:0.#} instead.");
+        Plugin.Log.LogInfo($"[SBG-AP] Aim angle {currentPitch:0.#} is locked; using {allowed:0.#} instead.");
         __instance.SetPitch(allowed);
     }
 }

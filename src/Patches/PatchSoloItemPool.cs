@@ -16,10 +16,10 @@ internal static class PatchSoloItemPool
             return;
 
         var pools = __instance.ItemPools;
-        int wantedIndex = Plugin.Client.Settings.SoloItemPool;
+        int poolSetting = Plugin.Client.Settings.SoloItemPool;
         // The setting is 1-based. A setting of 3 with five pools gives index 2. A setting of 1 or
         // below gives index 0, which leaves the pool unchanged.
-        int index = UnityEngine.Mathf.Clamp(wantedIndex, 1, pools.Count) - 1;
+        int index = UnityEngine.Mathf.Clamp(poolSetting, 1, pools.Count) - 1;
 
         // Only the first pool is replaced, and only when the setting picks a later one.
         if (pools.Count > 0 && __result == pools[0].pool && index > 0)

@@ -159,13 +159,13 @@ namespace SbgArchipelago.Traps
 
         private static bool GiveBackStroke(PlayerGolfer golfer)
         {
-            CourseManager course = SingletonNetworkBehaviour<CourseManager>.Instance;
+            CourseManager courseManager = SingletonNetworkBehaviour<CourseManager>.Instance;
             // A golfer with no player state on the course cannot get a stroke back, so the buff
             // waits.
-            if (!course.TryGetPlayerStateIndex(golfer.connectionToClient, out int index))
+            if (!courseManager.TryGetPlayerStateIndex(golfer.connectionToClient, out int index))
                 return false;
 
-            CourseManager.PlayerState state = course.playerStates[index];
+            CourseManager.PlayerState state = courseManager.playerStates[index];
             // At zero strokes there is nothing to give back. The count never goes below zero, and
             // the buff is retried later.
             if (state.matchStrokes <= 0)
@@ -175,7 +175,7 @@ namespace SbgArchipelago.Traps
             state.matchStrokes--;
             state.courseStrokes--;
             // The edited state is stored back at the same index.
-            course.playerStates[index] = state;
+            courseManager.playerStates[index] = state;
             return true;
         }
 
