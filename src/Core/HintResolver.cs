@@ -224,18 +224,18 @@ namespace SbgArchipelago.Core
             // Partial matching needs at least four characters: "bomb" matches FreezeBomb and
             // SmokeBomb, while "gun" matches nothing.
             var exact = BoxItemTypes.Where(type => Compact(type) == name).ToList();
-            var partial = exact.Count == 0 ? BoxItemTypes.Where(
+            var matches = exact.Count == 0 ? BoxItemTypes.Where(
                     type => name.Length >= 4 && Compact(type).Contains(name)).ToList()
                 : exact;
 
-            if (partial.Count == 1)
-                return HintResolution.Found(BOX_PREFIX + partial[0]);
+            if (matches.Count == 1)
+                return HintResolution.Found(BOX_PREFIX + matches[0]);
             // A bare query that matches more than MAX_CHOICES types gives nothing, while a query
             // with a box prefix still lists the first five.
-            if (partial.Count <= 1 || (!explicitQuery && partial.Count > MAX_CHOICES))
+            if (matches.Count <= 1 || (!explicitQuery && matches.Count > MAX_CHOICES))
                 return HintResolution.Nothing;
 
-            return HintResolution.Several(partial.Take(MAX_CHOICES).Select(type => BOX_PREFIX + type).ToList());
+            return HintResolution.Several(matches.Take(MAX_CHOICES).Select(type => BOX_PREFIX + type).ToList());
         }
 
         private static HintResolution ResolveBoxLock(string text, HintContext context)
@@ -297,17 +297,17 @@ namespace SbgArchipelago.Core
             // The exact test compares the label text before the first '-', so a label such as
             // "Coast 3 - X" matches the query "coast 3". The compact substring search runs only
             // when no label matches this way.
-            var holeMatches = context.HoleAccessItems.Where(item =>
+            var exactMatches = context.HoleAccessItems.Where(item =>
                 Normalize(HoleLabel(item).Split('-')[0]) == normalized).ToList();
-            var partialMatches = holeMatches.Count > 0 ? holeMatches : context.HoleAccessItems
+            var matches = exactMatches.Count > 0 ? exactMatches : context.HoleAccessItems
                 .Where(item => Compact(HoleLabel(item)).Contains(Compact(normalized))).ToList();
-            if (partialMatches.Count == 1) return HintResolution.Found(partialMatches[0]);
+            if (matches.Count == 1) return HintResolution.Found(matches[0]);
             // A query with no letters or digits compacts to an empty string that every label
             // contains, so it never yields a choice list.
-            if (partialMatches.Count <= 1 || Compact(normalized).Length <= 0)
+            if (matches.Count <= 1 || Compact(normalized).Length <= 0)
                 return HintResolution.Nothing;
 
-            return HintResolution.Several(partialMatches.Take(MAX_CHOICES).ToList());
+            return HintResolution.Several(matches.Take(MAX_CHOICES).ToList());
         }
 
         // The hole label without the HOLE_PREFIX of its access item.
