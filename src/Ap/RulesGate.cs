@@ -25,8 +25,8 @@ namespace SbgArchipelago.Ap
     {
         private const float FULL_SWING_POWER = 1f;
         private const float PERCENT_PER_UNIT = 100f;
-        private const int OFF_OPTION = 0;
-        private const int ON_OPTION = 1;
+        internal const int OFF_OPTION = 0;
+        internal const int ON_OPTION = 1;
         private const int WIND_OPTION_LOCKED = 1;
         private const int LOCKED_PLAYER_SPEED_PERCENT = 100;
 

@@ -19,7 +19,7 @@ namespace SbgArchipelago.Patches
     [HarmonyPatch(typeof(MatchSetupRules), nameof(MatchSetupRules.GetValue))]
     internal static class PatchLockedRules
     {
-        // Wind step 1 is "Off": wind does not apply before its item unlocks the rule.
+        // Wind option 1 is Low, which RuleLimits allows without a Wind item; a locked wind holds it.
         private const float LOW_WIND = 1f;
         // A locked player speed holds the game's own speed, 100 percent.
         private const float LOCKED_PLAYER_SPEED = 1f;
@@ -63,7 +63,7 @@ namespace SbgArchipelago.Patches
         {
             // A locked sidespin reports 1 whatever the lobby picked; once unlocked, the lobby
             // value stands.
-            return UnlockGate.IsSidespinLocked ? 1f : lobbyValue;
+            return UnlockGate.IsSidespinLocked ? RulesGate.ON_OPTION : lobbyValue;
         }
 
         private static float WindFor(SlotSettings settings, float lobbyValue)
@@ -88,9 +88,9 @@ namespace SbgArchipelago.Patches
             switch (settings.ParTime)
             {
                 case ParTimeMode.Off:
-                    return 0f;
+                    return RulesGate.OFF_OPTION;
                 case ParTimeMode.On:
-                    return 1f;
+                    return RulesGate.ON_OPTION;
                 default:
                     return lobbyValue;
             }
