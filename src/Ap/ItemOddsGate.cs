@@ -132,7 +132,7 @@ namespace SbgArchipelago.Ap {
             }
 
             if (PlayState.IsHoleUnderWay && PlayState.IsOnlyPlayerInMatch && Plugin.Client.Settings.SoloItemPool > 1) {
-                // Clamped to 1 through 4, the five-entry list less two. For example, 7 becomes 4.
+                // Clamped to 1 through 4, the six-entry list less two. For example, 7 becomes 4.
                 // It is used as an index into the pool names.
                 var soloPool = Mathf.Clamp(Plugin.Client.Settings.SoloItemPool, 1, PoolIndices.Length - 2);
                 text += $"<color={LOCKED_COLOR}>Playing alone: boxes use the {menu.itemPoolLocStrings[soloPool]} odds</color>\n";

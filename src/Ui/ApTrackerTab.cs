@@ -24,7 +24,8 @@ namespace SbgArchipelago.Ui
     internal static partial class ApTrackerTab
     {
         /// <summary>
-        /// Name given to the fallback button's copy of the exit button.
+        /// Name given to the fallback button's copy of the exit button, and the start of each cloned
+        /// tab's name.
         /// </summary>
         const string TAB_OBJECT_NAME = "ApTrackerTab";
         /// <summary>
@@ -547,7 +548,7 @@ namespace SbgArchipelago.Ui
             // The hole unlock check is passed as a delegate, so TrackerModel asks MatchSetupGate
             // per hole.
             return TrackerModel.Build(page, settings, client.Unlocks, client.IsLocationChecked,
-                hole => MatchSetupGate.IsHoleUnlocked(hole),
+                MatchSetupGate.IsHoleUnlocked,
                 client.ReadGoals(), client.Hints);
         }
 
